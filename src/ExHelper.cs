@@ -117,7 +117,7 @@ namespace FenteTra
 
             // Commas are also treated as separators, so "a@x,b@x;c@x" splits into three
             // recipients. A trailing ";" (as AddEnvelopeCorrespondents writes) leaves an empty
-            // last entry, which is still added as a recipient.
+            // last entry, which adds no recipient.
             arRecipients = arRecipients.Replace(',', ';');
             string[] recipients = arRecipients.Split(';');
 
@@ -132,6 +132,8 @@ namespace FenteTra
                 // Addresses are lower-cased before lookup, so the colRecips keys have to be
                 // lower-case too or the report flags will not match.
                 string RecipientAddress = strItem.Trim().ToLower();
+                if (RecipientAddress.Length == 0)
+                    continue;
                 RoutingAddress portNewRecipient = new RoutingAddress(RecipientAddress);
 
                 mailItem.Recipients.Add(portNewRecipient);
