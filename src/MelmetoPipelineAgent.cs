@@ -145,8 +145,8 @@ namespace FenteTra
             CAgentCounter agentCounter = new CAgentCounter();
             agentCounter.DecrementAgents();
 
-            m_Log.Log(LogLevel.INFO, "Destroying MelmetoRoutingAgent instance with magick cookie : {0}", m_Cookie);
-            m_Log.Log(LogLevel.INFO, "MelmetoRoutingAgent. Number of Agents = {0}", agentCounter.NumAgents());
+            m_Log.Log(LogLevel.INFO, "Destroying MelmetoSmtpAgent instance with magick cookie : {0}", m_Cookie);
+            m_Log.Log(LogLevel.INFO, "MelmetoSmtpAgent. Number of Agents = {0}", agentCounter.NumAgents());
 
             // This is the last agent instance - release the adaptor COM object
             if (agentCounter.NumAgents() == 0)
