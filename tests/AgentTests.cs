@@ -230,7 +230,7 @@ namespace FenteTra.Tests
             {
                 for (int i = 0; i < count; i++)
                 {
-                    w.Results.Add(new ResultItem { Sender = "engine@example.com", Recipients = "ann@example.com", Content = Encoding.ASCII.GetBytes("Subject: report " + i + "\r\n") });
+                    w.Results.Add(new ResultItem { Sender = "engine@example.com", Recipients = "user" + i + "@example.com", Content = Encoding.ASCII.GetBytes("Subject: report " + i + "\r\n") });
                 }
             };
             routing.RaiseSubmittedMessage(new QueuedMessageEventArgs(Mail(Plain, "ann@example.com", "bob@example.org")));
@@ -238,7 +238,7 @@ namespace FenteTra.Tests
             string[] texts = files.Select(File.ReadAllText).OrderBy(t => t).ToArray();
             Directory.Delete(dir, true);
             Assert.All(files, f => Assert.Matches("^[0-9a-f]{32}\\.eml$", Path.GetFileName(f)));
-            Assert.Equal(Enumerable.Range(0, count).Select(i => "X-Sender: engine@example.com\nX-Receiver: ann@example.com\nReceived: EMU\nSubject: report " + i + "\r\n"), texts);
+            Assert.Equal(Enumerable.Range(0, count).Select(i => "X-Sender: engine@example.com\nX-Receiver: user" + i + "@example.com\nReceived: EMU\nSubject: report " + i + "\r\n"), texts);
         }
 
         // Job 9.
@@ -265,27 +265,34 @@ namespace FenteTra.Tests
             }
         }
 
-        // Job 7.
-        [Fact]
-        public void AgentsTakeCookiesOfTheirKindAndTheLastOneReleasesTheSinks()
+        // Job 7: whichever kind of agent goes last releases the sinks.
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void AgentsTakeCookiesOfTheirKindAndTheLastOneReleasesTheSinks(int last)
         {
             CAgentCounter counter = new CAgentCounter();
             CollectAgents();
             int released = ExWrapperClass.SinksReleased;
+            object[] kept = new object[1];
             ulong[] cookies = null;
             ulong live = 0;
-            // The agents live on a thread of their own, so that no stack still points at them.
+            // The agents are made on a thread of their own, so that no stack still points at them.
             Thread thread = new Thread(() =>
             {
                 object[] agents = { new MelmetoSmtpAgentFactory().CreateAgent(new SmtpServer()), new MelmetoRoutingAgentFactory().CreateAgent(new SmtpServer()), new MelmetoSmtpAgentFactory().CreateAgent(new SmtpServer()), new MelmetoRoutingAgentFactory().CreateAgent(new SmtpServer()) };
                 cookies = agents.Select(Cookie).ToArray();
                 live = counter.NumAgents();
+                kept[0] = agents[last];
             });
             thread.Start();
             thread.Join();
             Assert.Equal(4UL, live);
             Assert.Equal(new[] { cookies[0] + 1, cookies[1] + 1 }, new[] { cookies[2], cookies[3] });
+            CollectAgents();
+            Assert.Equal(1UL, counter.NumAgents());
             Assert.Equal(released, ExWrapperClass.SinksReleased);
+            kept[0] = null;
             CollectAgents();
             Assert.Equal(0UL, counter.NumAgents());
             Assert.Equal(released + 1, ExWrapperClass.SinksReleased);
