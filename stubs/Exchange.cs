@@ -42,8 +42,9 @@ namespace Microsoft.Exchange.Data.Transport
             this.address = address;
         }
 
-        public string LocalPart => address.Substring(0, Math.Max(address.LastIndexOf('@'), 0));
-        public string DomainPart => address.Substring(address.LastIndexOf('@') + 1);
+        private int At => address.LastIndexOf('@');
+        public string LocalPart => At < 0 ? address : address.Substring(0, At);
+        public string DomainPart => At < 0 ? "" : address.Substring(At + 1);
         public override string ToString() => address;
     }
 
