@@ -35,38 +35,55 @@ namespace FenteTra
         /// agent of both kinds has been finalized.
         /// </summary>
         static ulong numAgents = 0;
+        /// <summary>
+        /// Agents are made on transport threads and finalized on the finalizer thread, so the
+        /// counters are only read and written under this lock.
+        /// </summary>
+        static readonly object counterLock = new object();
 
         public ulong GetSmtpRef()
         {
-            // The counter is incremented first and then tested. Cookies run 1, 2, ... up to
-            // ulong.MaxValue - 1, and the next call yields 0 instead of MaxValue. MaxValue itself
-            // is never handed out.
-            smtpRef = (++smtpRef == ulong.MaxValue) ? 0 : smtpRef;
-            // Each cookie request counts as one live agent. This must be balanced by exactly one
-            // DecrementAgents call, made from the finalizer.
-            numAgents++;
-            return smtpRef;
+            lock (counterLock)
+            {
+                // The counter is incremented first and then tested. Cookies run 1, 2, ... up to
+                // ulong.MaxValue - 1, and the next call yields 0 instead of MaxValue. MaxValue itself
+                // is never handed out.
+                smtpRef = (++smtpRef == ulong.MaxValue) ? 0 : smtpRef;
+                // Each cookie request counts as one live agent. This must be balanced by exactly one
+                // DecrementAgents call, made from the finalizer.
+                numAgents++;
+                return smtpRef;
+            }
         }
 
         public ulong GetRoutingRef()
         {
-            // This wraps the same way as GetSmtpRef but uses its own sequence, so an SMTP agent
-            // and a routing agent can hold the same cookie number.
-            routingRef = (++routingRef == ulong.MaxValue) ? 0 : routingRef;
-            numAgents++;
-            return routingRef; 
+            lock (counterLock)
+            {
+                // This wraps the same way as GetSmtpRef but uses its own sequence, so an SMTP agent
+                // and a routing agent can hold the same cookie number.
+                routingRef = (++routingRef == ulong.MaxValue) ? 0 : routingRef;
+                numAgents++;
+                return routingRef; 
+            }
         }
 
         public void DecrementAgents()
         {
-            // Nothing guards against going below zero. Because the value is unsigned, a decrement
-            // at zero would wrap to ulong.MaxValue.
-            numAgents--;
+            lock (counterLock)
+            {
+                // Nothing guards against going below zero. Because the value is unsigned, a decrement
+                // at zero would wrap to ulong.MaxValue.
+                numAgents--;
+            }
         }
 
         public ulong NumAgents()
         {
-            return numAgents;
+            lock (counterLock)
+            {
+                return numAgents;
+            }
         }
     }
 

@@ -298,6 +298,22 @@ namespace FenteTra.Tests
             Assert.Equal(released + 1, ExWrapperClass.SinksReleased);
         }
 
+        [Fact]
+        public void AgentCountHoldsWhileAgentsAreMadeAndFinalizedOnOtherThreads()
+        {
+            CAgentCounter counter = new CAgentCounter();
+            CollectAgents();
+            ulong before = counter.NumAgents();
+            Barrier together = new Barrier(2);
+            Thread made = new Thread(() => { together.SignalAndWait(); for (int i = 0; i < 10000000; i++) counter.GetRoutingRef(); });
+            Thread finalized = new Thread(() => { together.SignalAndWait(); for (int i = 0; i < 10000000; i++) counter.DecrementAgents(); });
+            made.Start();
+            finalized.Start();
+            made.Join();
+            finalized.Join();
+            Assert.Equal(before, counter.NumAgents());
+        }
+
         // Job 8.
         [Fact]
         public void MelmetoAssemblyIsLoadedFromTheInstallDirectoryInTheRegistry()
