@@ -138,7 +138,9 @@ namespace FenteTra
 
             //
             // Hook up the handler such that any registered event will cause to assembly resolver to be called.
+            // It is taken off first, so that each kind of agent hooks it up only once.
             //
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(AssemblyResolver);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolver);
 
             // Enregister agent-defined SMTP is event methods
@@ -519,7 +521,9 @@ namespace FenteTra
         {
             //
             // Hook up the handler such that any registered event will cause to assembly resolver to be called.
+            // It is taken off first, so that each kind of agent hooks it up only once.
             //
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(AssemblyResolver);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolver);
 
             // assign a cookie to this instance
@@ -817,17 +821,18 @@ namespace FenteTra
 
             if (subKey != null)
             {
-                path = subKey.GetValue("ControlFilePath").ToString();
+                path = subKey.GetValue("ControlFilePath", "").ToString();
+                subKey.Close();
             }
 
-            // With no key or an empty value, the folder of the running executable is used instead.
+            // With no key, or no or an empty value, the folder of the running executable is used instead.
             // For example, "C:\\p\\host.exe" becomes "C:\\p".
             if (path.Length == 0)
             {
                 // if no registry key - assume we are running melmeto and use the current process dir
                 System.Diagnostics.Process currentProc = System.Diagnostics.Process.GetCurrentProcess();
                 path = currentProc.MainModule.FileName;
-                int lastSlashIndex = path.LastIndexOf('\\');
+                int lastSlashIndex = path.LastIndexOf(Path.DirectorySeparatorChar);
                 path = path.Remove(lastSlashIndex);
             }
 

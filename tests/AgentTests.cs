@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -322,11 +323,22 @@ namespace FenteTra.Tests
             AssemblyBuilder probe = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("MelmetoProbe"), AssemblyBuilderAccess.Save, dir);
             probe.DefineDynamicModule("MelmetoProbe", "MelmetoProbe.dll");
             probe.Save("MelmetoProbe.dll");
-            Registry.LocalMachine.CreateSubKey("SOFTWARE\\Melmeto Ltd\\melmeTo").SetValue("ControlFilePath", dir);
+            RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Melmeto Ltd\\melmeTo");
+            key.SetValue("ControlFilePath", dir);
             try
             {
-                new MelmetoRoutingAgentFactory().CreateAgent(new SmtpServer());
+                for (int i = 0; i < 2; i++)
+                {
+                    new MelmetoSmtpAgentFactory().CreateAgent(new SmtpServer());
+                    new MelmetoRoutingAgentFactory().CreateAgent(new SmtpServer());
+                }
                 Assert.Equal(Path.Combine(dir, "MelmetoProbe.dll"), Assembly.Load("MelmetoProbe").Location);
+                // Each kind of agent hooks its resolver up once, however many agents are made.
+                Delegate[] resolvers = ((ResolveEventHandler)typeof(AppDomain).GetField("AssemblyResolve", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain)).GetInvocationList();
+                Assert.Equal(2, resolvers.Count(r => r.Method.DeclaringType.Assembly == typeof(CAgentCounter).Assembly));
+                // With the key but no ControlFilePath value, the folder of the running program.
+                key.DeleteValue("ControlFilePath");
+                Assert.Equal(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), Utilities.GetMelmetoInstallDirectory());
             }
             finally
             {
