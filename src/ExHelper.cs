@@ -39,9 +39,12 @@ namespace FenteTra
             System.Runtime.InteropServices.ComTypes.IStream stmTarget = (System.Runtime.InteropServices.ComTypes.IStream)obStm;
             IStreamAdaptor targetStream = new IStreamAdaptor(stmTarget);
 
-            System.IO.Stream sourceStream = mailItem.GetMimeReadStream();
-
-            StreamSourceToTarget(sourceStream, targetStream);
+            // Both streams are closed when the copy ends, also when it fails.
+            using (System.IO.Stream sourceStream = mailItem.GetMimeReadStream())
+            using (targetStream)
+            {
+                StreamSourceToTarget(sourceStream, targetStream);
+            }
         }
 
         public void Stream_AdaptorToMailItem(ExWrapper wrapper, MailItem mailItem)

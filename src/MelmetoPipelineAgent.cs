@@ -579,7 +579,7 @@ namespace FenteTra
                 foreach (EnvelopeRecipient recip in eventArg.MailItem.Recipients)
                 {
                     // store the original DSN requirements for each recipient
-                    originalDSNParameter.Add(recip.Address.ToString().ToLower(), recip.RequestedReports);
+                    originalDSNParameter[recip.Address.ToString().ToLower()] = recip.RequestedReports;
 
                     msg = "Envelope Recipient: " + (recip.Address.ToString()) + " (DSN:" + recip.RequestedReports + ")";
                     m_Log.Log(LogLevel.INFO, msg);
@@ -771,6 +771,7 @@ namespace FenteTra
 
                     tempStream.Flush();
                     tempStream.Close();
+                    adaptorStream.Close();
 
                     // The file is built in the temp folder and only moved into the replay
                     // directory once it is complete, so that directory never receives a partial
