@@ -35,8 +35,7 @@ namespace FenteTra
         {
             // The COM stream object is wrapped so it can be used as a System.IO.Stream.
             // StreamSourceToTarget closes that wrapper when it finishes.
-            Object obStm = wrapper.GetCDOStream();
-            System.Runtime.InteropServices.ComTypes.IStream stmTarget = (System.Runtime.InteropServices.ComTypes.IStream)obStm;
+            System.Runtime.InteropServices.ComTypes.IStream stmTarget = (System.Runtime.InteropServices.ComTypes.IStream)wrapper.GetCDOStream();
             IStreamAdaptor targetStream = new IStreamAdaptor(stmTarget);
 
             // Both streams are closed when the copy ends, also when it fails.
@@ -49,8 +48,7 @@ namespace FenteTra
 
         public void Stream_AdaptorToMailItem(ExWrapper wrapper, MailItem mailItem)
         {
-            Object objStm = wrapper.GetCDOStream();
-            System.Runtime.InteropServices.ComTypes.IStream stmSource = (System.Runtime.InteropServices.ComTypes.IStream)objStm;
+            System.Runtime.InteropServices.ComTypes.IStream stmSource = (System.Runtime.InteropServices.ComTypes.IStream)wrapper.GetCDOStream();
             IStreamAdaptor sourceStream = new IStreamAdaptor(stmSource);
 
             System.IO.Stream targetStream = mailItem.GetMimeWriteStream();
@@ -71,7 +69,7 @@ namespace FenteTra
             {
                 // A return of 0 means end of stream. That 0-byte write is harmless and is what
                 // ends the loop.
-                read = stmSource.Read(buf, 0, 32768);
+                read = stmSource.Read(buf, 0, buf.Length);
                 stmTarget.Write(buf, 0, read);
             } while (read != 0);                
             
@@ -170,7 +168,7 @@ namespace FenteTra
         {
             m_Log.Log(ExLogger.LogLevel.DEBUG, "CustomProperties_FromMailItemHeadersToAdaptorProps {0}", m_Cookie);
 
-            if ((object)mail == null)
+            if (mail == null)
                 return;
             try
             {
@@ -200,7 +198,7 @@ namespace FenteTra
 
             m_Log.Log(ExLogger.LogLevel.DEBUG, "CustomProperties_FromAdaptorPropsToMailItemHeaders {0}", m_Cookie);
 
-            if ((object)mailItem == null ||  (object)mailItem.Message == null)
+            if (mailItem == null || mailItem.Message == null)
                 return;
             try
             {
@@ -210,16 +208,12 @@ namespace FenteTra
 
                 //NOTE!! the custom property header is always append ( Not insert ) 
 
-                uint lCount = System.Convert.ToUInt32(colProps.Count);
-                uint i = 0;
-
-                for (i = 0; i < lCount; i++)
+                for (int i = 0; i < colProps.Count; i++)
                 {
-                    object vProp = colProps[(int)i];
                     // Each property becomes its own header, so n properties add n headers under
                     // the same name. Calling this twice without
                     // StripCustomPropertyHeadersFromMailItem first will duplicate them.
-                    TextHeader textHeader = new TextHeader(custHeaderName, vProp as string);
+                    TextHeader textHeader = new TextHeader(custHeaderName, colProps[i] as string);
                     // AppendChild puts the header at the end, so the order of the properties is
                     // kept and GetCustomPropertiesFromMailItem reads them back in that same order.
                     mailItem.Message.RootPart.Headers.AppendChild(textHeader); 
@@ -241,9 +235,6 @@ namespace FenteTra
             Microsoft.Exchange.Data.Mime.MimeNode.Enumerator<Microsoft.Exchange.Data.Mime.Header> headerEnum = email.RootPart.Headers.GetEnumerator();
             while (headerEnum.MoveNext())
             {
-                System.IO.StringWriter printHeaders = new System.IO.StringWriter();
-                printHeaders.WriteLine("Header  name :{0} value :{1}", headerEnum.Current.Name, headerEnum.Current.Value);
-
                 // Only the first header with this exact name is returned. If there is none, the
                 // result is null.
                 if (headerEnum.Current.Name == name)
@@ -264,8 +255,7 @@ namespace FenteTra
             System.Collections.ArrayList arrProps = new System.Collections.ArrayList();
 
             uint lCount = adaptor.GetNumCustomProps();
-            uint i = 0;
-            for (i = 0; i < lCount; i++)
+            for (uint i = 0; i < lCount; i++)
             {
                 string encProp = null;
 
