@@ -114,13 +114,13 @@ namespace FenteTra
         {
             m_Log.Log(ExLogger.LogLevel.DEBUG, "SetEnvelopeCorrespondents {0}", m_Cookie);
             wrapper.GetEnvelopeData();
-            string arRecipients = wrapper.EnvelopeRecipients;
+            string sRecips = wrapper.EnvelopeRecipients;
 
             // Commas are also treated as separators, so "a@x,b@x;c@x" splits into three
             // recipients. A trailing ";" (as AddEnvelopeCorrespondents writes) leaves an empty
             // last entry, which adds no recipient.
-            arRecipients = arRecipients.Replace(',', ';');
-            string[] recipients = arRecipients.Split(';');
+            sRecips = sRecips.Replace(',', ';');
+            string[] recipients = sRecips.Split(';');
 
             // Every recipient on the envelope is replaced by the adaptor's list, so any recipient
             // the adaptor dropped is lost. Recipients without a colRecips entry keep the default
@@ -135,9 +135,9 @@ namespace FenteTra
                 string RecipientAddress = strItem.Trim().ToLower();
                 if (RecipientAddress.Length == 0)
                     continue;
-                RoutingAddress portNewRecipient = new RoutingAddress(RecipientAddress);
+                RoutingAddress newRecipient = new RoutingAddress(RecipientAddress);
 
-                mailItem.Recipients.Add(portNewRecipient);
+                mailItem.Recipients.Add(newRecipient);
 
 
                 if (colRecips.ContainsKey(RecipientAddress))

@@ -729,8 +729,8 @@ namespace FenteTra
 
                     adaptor.GetResultsItemSenderRecips(i, out sender, out recipient);
 
-                    String header1 = "X-Sender: " + sender;
-                    String header2 = "X-Receiver: " + recipient;
+                    String senderHeader = "X-Sender: " + sender;
+                    String receiverHeader = "X-Receiver: " + recipient;
 
                     // Empty sender or recipient values are only logged. The file is still written
                     // with an empty X-Sender or X-Receiver header.
@@ -739,16 +739,16 @@ namespace FenteTra
                         m_Log.Log(LogLevel.ERROR, "SendGeneratedEmails() generating an invalid email. x-sender or x-receiver empty");
                     }
 
-                    String header3 = "Received: EMU";
+                    String receivedHeader = "Received: EMU";
 
                     // The envelope headers are written first in text mode. The engine's message
                     // bytes are then appended after them in binary.
                     String tempName = Path.GetTempFileName();
                     TextWriter temp = new StreamWriter(tempName);
 
-                    temp.WriteLine(header1);
-                    temp.WriteLine(header2);
-                    temp.WriteLine(header3);
+                    temp.WriteLine(senderHeader);
+                    temp.WriteLine(receiverHeader);
+                    temp.WriteLine(receivedHeader);
                     temp.Flush();
                     temp.Close();
 
@@ -760,14 +760,14 @@ namespace FenteTra
                     Stream adaptorStream = new IStreamAdaptor((System.Runtime.InteropServices.ComTypes.IStream)adaptor.GetResultsItemStream(i));
 
                     // Loop getting output from the COM stream and copying it into the pickup folder stream
-                    int totBytesRead = 0;                    
+                    int bytesRead = 0;                    
                     do
                     {
                         // Read returns 0 only at the end of the stream. That final zero-length
                         // Write writes nothing, and then the loop stops.
-                        totBytesRead = adaptorStream.Read(buffer, 0, 4096);
-                        tempStream.Write(buffer, 0, totBytesRead); 
-                    } while (totBytesRead != 0);
+                        bytesRead = adaptorStream.Read(buffer, 0, 4096);
+                        tempStream.Write(buffer, 0, bytesRead); 
+                    } while (bytesRead != 0);
 
                     tempStream.Flush();
                     tempStream.Close();
