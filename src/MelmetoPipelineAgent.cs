@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 using System.Reflection;
 using System.IO;
@@ -143,7 +142,7 @@ namespace FenteTra
             AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(AssemblyResolver);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolver);
 
-            // Enregister agent-defined SMTP is event methods
+            // Register the agent's SMTP event handlers
             OnHeloCommand += new HeloCommandEventHandler(this.HeloEventHandler);
             // Every SMTP handler below follows the same steps. It sets the command text, sets
             // session data with the remote IP, runs Execute, then checks EndProtocolConversation.
@@ -198,10 +197,9 @@ namespace FenteTra
                 // call the execute method
                 adaptor.Execute();       
                                 
-                int nResults = adaptor.EndProtocolConversation();
                 // A result of 1 means the engine wants a response sent. Any other value lets the
                 // command continue unchanged.
-                if ( nResults == 1 )
+                if (adaptor.EndProtocolConversation() == 1)
                 {                                        
                     string responseString = adaptor.GetProtocolResponse();
                     SmtpResponse ourResponse;
@@ -449,8 +447,6 @@ namespace FenteTra
             m_Log.Log(LogLevel.INFO, "MelmetoSmtpAgent.QuitEventHandler Cookie :{0}", m_Cookie);
             try
             {
-                ExHelper exHelper = new ExHelper(m_Cookie);
-
                 string commandString = "quit ";
                 adaptor.SetProtocolISICCData("Command", commandString);
                 string remoteAddress = eventArg.SmtpSession.RemoteEndPoint.Address.ToString();
@@ -668,9 +664,7 @@ namespace FenteTra
                     // Strip message from the pipeline
                     source.Delete();
                     
-                    StringBuilder str = new StringBuilder();
-                    str.AppendFormat("Message aborted by MelmetoRoutingHandler() Cookie :{0}",m_Cookie);
-                    m_Log.Log(LogLevel.WARN, str.ToString());
+                    m_Log.Log(LogLevel.WARN, "Message aborted by MelmetoRoutingHandler() Cookie :{0}", m_Cookie);
                 }
                 else
                 {
@@ -765,7 +759,7 @@ namespace FenteTra
                     {
                         // Read returns 0 only at the end of the stream. That final zero-length
                         // Write writes nothing, and then the loop stops.
-                        bytesRead = adaptorStream.Read(buffer, 0, 4096);
+                        bytesRead = adaptorStream.Read(buffer, 0, buffer.Length);
                         tempStream.Write(buffer, 0, bytesRead); 
                     } while (bytesRead != 0);
 
