@@ -65,7 +65,7 @@ namespace FenteTra.Tests
             }
         }
 
-        // Job 1, with the rule that a response that does not parse drops the session.
+        // A response that does not parse drops the session.
         [Theory]
         [InlineData("helo", "helo mx.example.com", null, "passed")]
         [InlineData("helo", "helo mx.example.com", "550 5.7.1 Refused", "rejected 550 5.7.1 Refused")]
@@ -101,7 +101,6 @@ namespace FenteTra.Tests
             Assert.Equal(0, length);
         }
 
-        // Job 2.
         [Fact]
         public void EndOfDataTakesBackTheEnginesMessageAndProperties()
         {
@@ -135,7 +134,6 @@ namespace FenteTra.Tests
             Assert.Equal(Plain, Content(item));
         }
 
-        // Job 3.
         [Fact]
         public void DisconnectTellsTheEngineToQuit()
         {
@@ -145,7 +143,7 @@ namespace FenteTra.Tests
             Assert.Equal("quit 127.0.0.1", seen);
         }
 
-        // Job 4: an engine that changes nothing gives back exactly what it was handed.
+        // An engine that changes nothing gives back exactly what it was handed.
         [Fact]
         public void SubmittedMessageRoundTripsThroughTheEngine()
         {
@@ -171,7 +169,6 @@ namespace FenteTra.Tests
             Assert.Equal(new[] { "carol@example.net Never", "bob@example.org Success", "dave@example.com Default" }, Envelope(item));
         }
 
-        // Job 5.
         [Fact]
         public void RoutedMessageTakesBackTheEnginesMessageWithoutPropertyHeaders()
         {
@@ -219,7 +216,6 @@ namespace FenteTra.Tests
             Assert.Equal(Plain, Content(item));
         }
 
-        // Job 6.
         [Theory]
         [InlineData(0)]
         [InlineData(2)]
@@ -242,7 +238,6 @@ namespace FenteTra.Tests
             Assert.Equal(Enumerable.Range(0, count).Select(i => "X-Sender: engine@example.com\nX-Receiver: user" + i + "@example.com\nReceived: EMU\nSubject: report " + i + "\r\n"), texts);
         }
 
-        // Job 9.
         [Fact]
         public void GetHeaderGivesTheFirstHeaderWithExactlyThatName()
         {
@@ -266,7 +261,7 @@ namespace FenteTra.Tests
             }
         }
 
-        // Job 7: whichever kind of agent goes last releases the sinks.
+        // Whichever kind of agent goes last releases the sinks.
         [Theory]
         [InlineData(2)]
         [InlineData(3)]
@@ -315,7 +310,6 @@ namespace FenteTra.Tests
             Assert.Equal(before, counter.NumAgents());
         }
 
-        // Job 8.
         [Fact]
         public void MelmetoAssemblyIsLoadedFromTheInstallDirectoryInTheRegistry()
         {
